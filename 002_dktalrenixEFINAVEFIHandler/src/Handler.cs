@@ -5,7 +5,7 @@ using System.Net;
 using System.IO;
 using System.Threading;
 using System.Security.Cryptography.X509Certificates;
-using System.Net.FtpClient;
+using FluentFTP;
 using System.Security.Authentication;
 using System.Xml.Linq;
 
@@ -144,6 +144,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			g_retry = 0;
 
 			Boolean l_OK = false;
+			FtpClient conn = new FtpClient();
 			try
 			{
 				GetCertificate();
@@ -160,7 +161,6 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				OutputWriteLine("g_username: " + g_username);
 				OutputWriteLine("g_password: ********");
 
-				FtpClient conn = new FtpClient();
 				conn.ReadTimeout = 90000;
 				conn.Host = g_EFIHostName;
 				conn.Port = Int32.Parse(g_ftpPort);
@@ -213,6 +213,11 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				OutputWriteLine(exp.StackTrace);
 				throw exp;
 			}
+			finally
+			{
+				// Closes the connection that an exception left open.
+				conn.Dispose();
+			}
 			OutputWriteLine("Hej");
 
 			return l_OK;
@@ -233,18 +238,16 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			// Only status 2 is delayed before polling; status 0, 1 and 3 are fetched at once.
 			if (p_StatusNo == "2")
 			{
-				// The logged seconds are p_sleep times g_retry, but Sleep takes milliseconds and
-				// waits only p_sleep once, so the figure in the log does not match the real wait.
-				OutputWriteLine("Waiting " + (p_sleep * g_retry) + " seconds...");
+				OutputWriteLine("Waiting " + p_sleep + " milliseconds...");
 				System.Threading.Thread.Sleep(p_sleep);
 			}
 
 			Boolean l_StatusFound = false;
 
 			// g_retry is only reset by UploadToEFI, so the count runs across all status polls
-			// after one upload. With g_retries = 27, calls 1 to 26 poll normally, call 27 first
-			// fetches status 0 and then still tries the requested status, and any later call
-			// throws.
+			// after one upload. With g_retries = 27, calls 1 to 26 poll normally; call 27 calls
+			// itself for status 0, which raises the count to 28 and throws, so call 27 and any
+			// later call throw.
 			if (((g_retry = g_retry + 1) >= g_retries))
 			{
 				if (g_retry==g_retries)
@@ -258,6 +261,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				}
 			}
 
+			FtpClient conn = new FtpClient();
 			try
 			{
 				// This sets the process-wide protocol for every ServicePoint-based connection, not
@@ -268,7 +272,6 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 				String out_dir = GetOutDirectory();
 
-				FtpClient conn = new FtpClient();
 				conn.ReadTimeout = 90000;
 				conn.Host = g_EFIHostName;
 				conn.Port = Int32.Parse(g_ftpPort);
@@ -335,6 +338,11 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			{
 				OutputWriteLine(exp.Message);
 				throw exp;
+			}
+			finally
+			{
+				// Closes the connection that an exception left open.
+				conn.Dispose();
 			}
 			return l_StatusFound;
 		}
@@ -482,6 +490,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 		//PRivate function that downloads status4.
 		private String GetStatus4(String p_EFIDir, String p_fileName, String p_StatusNo)
 		{
+			FtpClient conn = new FtpClient();
 			try
 			{
 				ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
@@ -494,7 +503,6 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 				String out_dir = GetOutDirectory();
 
-				FtpClient conn = new FtpClient();
 				// Status 4 gets a longer read timeout, 190 seconds, than the 90 seconds used
 				// elsewhere.
 				conn.ReadTimeout = 190000;
@@ -552,6 +560,11 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			catch (Exception e)
 			{
 				throw e;
+			}
+			finally
+			{
+				// Closes the connection that an exception left open.
+				conn.Dispose();
 			}
 			
 			return "";
