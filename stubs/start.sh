@@ -16,7 +16,13 @@ fi
 mkdir -p "$FTP_CERTS" "$FTP_HOME/out" "$FTP_HOME/UID_$CERT_UID/in"
 if [ ! -f "$FTP_CERTS/client.pfx" ]
 then
-	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj /CN=localhost -addext subjectAltName=DNS:localhost \
+	# A client certificate of an earlier stand-in would have the same serial number: take it out of the store.
+	for l_file in /usr/share/.mono/certs/My/*.cer
+	do
+		openssl x509 -inform DER -in "$l_file" -noout -subject 2> /dev/null | grep -q "EFI stand-in client" && rm "$l_file"
+	done
+	# The time in the server's subject keeps its trust entry apart from an earlier one's.
+	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/O=EFI stand-in $(date +%s)/CN=localhost" -addext subjectAltName=DNS:localhost \
 		-keyout "$FTP_CERTS/server.key" -out "$FTP_CERTS/server.crt"
 	openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -set_serial "0x$CERT_SERIAL" \
 		-subj "/CN=EFI stand-in client/serialNumber=CVR:12345678-UID:$CERT_UID" \
@@ -24,7 +30,9 @@ then
 	openssl pkcs12 -export -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -passout "pass:$CERT_PASSWORD" \
 		-inkey "$FTP_CERTS/client.key" -in "$FTP_CERTS/client.crt" -out "$FTP_CERTS/client.pfx"
 fi
-cert-sync --quiet "$FTP_CERTS/server.crt"
+# cert-sync makes Mono's trust store hold just the bundle it is given, so the system's authorities go with it.
+cat /etc/ssl/certs/ca-certificates.crt "$FTP_CERTS/server.crt" > "$FTP_CERTS/trust.crt"
+cert-sync --quiet "$FTP_CERTS/trust.crt"
 if ! certmgr -list -c -m My | grep -q "EFI stand-in client"
 then
 	certmgr -add -c -m -p "$CERT_PASSWORD" My "$FTP_CERTS/client.pfx"
