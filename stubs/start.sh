@@ -33,12 +33,16 @@ fi
 # cert-sync makes Mono's trust store hold just the bundle it is given, so the system's authorities go with it.
 cat /etc/ssl/certs/ca-certificates.crt "$FTP_CERTS/server.crt" > "$FTP_CERTS/trust.crt"
 cert-sync --quiet "$FTP_CERTS/trust.crt"
-if ! certmgr -list -c -m My | grep -q "EFI stand-in client"
+if ! certmgr -list -c -m My | grep "EFI stand-in client" > /dev/null
 then
 	certmgr -add -c -m -p "$CERT_PASSWORD" My "$FTP_CERTS/client.pfx"
 	certmgr -importKey -c -m -p "$CERT_PASSWORD" My "$FTP_CERTS/client.pfx"
 fi
 pkill -f ftps_server.py || true
+while pgrep -f ftps_server.py > /dev/null
+do
+	sleep 0.1
+done
 nohup /usr/bin/python3 ftps_server.py > "$FTP_LOG" 2>&1 &
 for l_try in $(seq 50)
 do
