@@ -89,14 +89,18 @@ namespace EFI.Tests
 		}
 
 		[Fact]
-		public void GetStatus123_AMissingStatusFileThrowsUntilThe27thPollEndsIt()
+		public void GetStatus123_AMissingStatusFileThrowsAndThe27thPollFetchesStatus0BeforeTheLimitEndsIt()
 		{
+			String l_fileName = Guid.NewGuid() + ".xml";
 			Handler l_handler = StandIn.NewHandler(g_serialNo, StandIn.NewLocalFolder(), false);
 			for (Int32 l_poll = 1; l_poll <= 26; l_poll++)
 			{
-				Assert.Throws<FtpCommandException>(() => l_handler.GetStatus123("in", "missing.xml", "1", 0));
+				Assert.Throws<FtpCommandException>(() => l_handler.GetStatus123("in", l_fileName, "1", 0));
 			}
-			Exception l_exception = Assert.ThrowsAny<Exception>(() => l_handler.GetStatus123("in", "missing.xml", "1", 0));
+			StandIn.WriteOut("status_in_" + l_fileName + "_0.xml", StandIn.Status("0"));
+			Assert.Throws<FtpCommandException>(() => l_handler.GetStatus123("in", l_fileName, "1", 0));
+			Assert.Equal("0", (String)l_handler.Status0.Element("status.code"));
+			Exception l_exception = Assert.ThrowsAny<Exception>(() => l_handler.GetStatus123("in", l_fileName, "1", 0));
 			Assert.Equal("Stausfilen bliv ikke fundet på ftp i tide.", l_exception.Message);
 		}
 	}

@@ -245,9 +245,9 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			Boolean l_StatusFound = false;
 
 			// g_retry is only reset by UploadToEFI, so the count runs across all status polls
-			// after one upload. With g_retries = 27, calls 1 to 26 poll normally; call 27 calls
-			// itself for status 0, which raises the count to 28 and throws, so call 27 and any
-			// later call throw.
+			// after one upload. With g_retries = 27, calls 1 to 26 poll normally; call 27 first
+			// fetches status 0, through a call of its own that counts 28 and is let through, and
+			// then still tries the requested status; any later call throws.
 			if (((g_retry = g_retry + 1) >= g_retries))
 			{
 				if (g_retry==g_retries)
@@ -255,7 +255,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 					//prøv disse for skat:
 					l_StatusFound = GetStatus123(p_EFIDir, p_fileName, "0", p_sleep);
 				}
-				else
+				else if (g_retry > g_retries + 1)
 				{
 					throw new Exception("Stausfilen bliv ikke fundet på ftp i tide.");
 				}
@@ -296,16 +296,18 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				{
 					// g_localDownloadFolder is joined by plain concatenation, so it must end with
 					// a path separator.
-					FileStream ostream = new FileStream(g_localDownloadFolder + l_localFilename, FileMode.Create, FileAccess.Write);
-					byte[] bytes = new byte[8192];
-					int length;
-
-					while ((length = istream.Read(bytes, 0, bytes.Length)) > 0)
+					using (FileStream ostream = new FileStream(g_localDownloadFolder + l_localFilename, FileMode.Create, FileAccess.Write))
 					{
-						ostream.Write(bytes, 0, length);
+						byte[] bytes = new byte[8192];
+						int length;
+
+						while ((length = istream.Read(bytes, 0, bytes.Length)) > 0)
+						{
+							ostream.Write(bytes, 0, length);
+						}
+						istream.Close();
+						ostream.Close();
 					}
-					istream.Close();
-					ostream.Close();
 				}
 
 				//delete - via EFIhandler objekt
@@ -530,16 +532,18 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 				using (Stream istream = conn.OpenRead(p_fileName, FtpDataType.Binary))
 				{
-					FileStream ostream = new FileStream(l_localFilename, FileMode.Create, FileAccess.Write);
-					byte[] bytes = new byte[8192];
-					int length;
-
-					while ((length = istream.Read(bytes, 0, bytes.Length)) > 0)
+					using (FileStream ostream = new FileStream(l_localFilename, FileMode.Create, FileAccess.Write))
 					{
-						ostream.Write(bytes, 0, length);
+						byte[] bytes = new byte[8192];
+						int length;
+
+						while ((length = istream.Read(bytes, 0, bytes.Length)) > 0)
+						{
+							ostream.Write(bytes, 0, length);
+						}
+						istream.Close();
+						ostream.Close();
 					}
-					istream.Close();
-					ostream.Close();
 				}
 
 				//delete - via EFIhandler objekt

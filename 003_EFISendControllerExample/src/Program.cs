@@ -20,7 +20,7 @@ namespace EFISendControllerExample
 				.ToDictionary(l_line => l_line.Split('=')[0], l_line => l_line.Split('=')[1]);
 			String l_address = p_args.Length > 2 ? p_args[2] : "http://localhost:8733/EFISendController/";
 			String l_fileName = Path.GetFileName(p_args[0]);
-			// SendMFFordringOpret waits for status 2 through up to 26 polls, a few seconds apart.
+			// SendMFFordringOpret waits for status 2 through up to 27 polls, a few seconds apart.
 			BasicHttpBinding l_binding = new BasicHttpBinding { SendTimeout = TimeSpan.FromMinutes(5) };
 			EFISendControllerClient l_client = new EFISendControllerClient(l_binding, new EndpointAddress(l_address));
 
