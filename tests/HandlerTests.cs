@@ -20,8 +20,12 @@ namespace EFI.Tests
 		{
 			String l_fileName = Guid.NewGuid() + ".xml";
 			String l_xml = "<MFFordringOpret>Kræver æøå</MFFordringOpret>";
+			Int32 l_openSessions = StandIn.OpenSessions();
 
 			Assert.True(StandIn.NewHandler(g_serialNo, StandIn.NewLocalFolder(), false).UploadToEFI("in", l_xml, l_fileName));
+
+			// The data connection's own control connection is closed too.
+			Assert.Equal(l_openSessions, StandIn.OpenSessions());
 
 			Assert.Equal(Encoding.UTF8.GetBytes(l_xml), File.ReadAllBytes(StandIn.Home + "UID_" + StandIn.Settings["CERT_UID"] + "/in/" + l_fileName));
 		}
@@ -67,8 +71,11 @@ namespace EFI.Tests
 			StandIn.WriteOut("status_in_" + l_fileName + "_3.xml", StandIn.Status3("response_" + l_fileName));
 			StandIn.WriteOut("response_" + l_fileName, StandIn.Status("4", "F9"));
 			Handler l_handler = StandIn.NewHandler(g_serialNo, StandIn.NewLocalFolder(), false);
+			Int32 l_openSessions = StandIn.OpenSessions();
 
 			Assert.True(l_handler.GetStatus123("in", l_fileName, "3", 0));
+
+			Assert.Equal(l_openSessions, StandIn.OpenSessions());
 
 			Assert.Equal("response_" + l_fileName, (String)l_handler.Status3.Element("file").Element("response").Element("filename"));
 			Assert.Equal("4", (String)l_handler.Status4.Element("status.code"));

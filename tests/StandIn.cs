@@ -29,6 +29,16 @@ namespace EFI.Tests
 			return new Handler("localhost", Settings["FTP_PORT"], p_serialNo, Settings["CERT_UID"], p_localFolder, p_keepFiles, Settings["FTP_USER"], Settings["FTP_PASSWORD"]);
 		}
 
+		/// <summary>
+		/// The FTP sessions that this machine holds open to the stand-in: its established TCP connections in /proc/net/tcp.
+		/// </summary>
+		public static Int32 OpenSessions()
+		{
+			String l_port = ":" + Int32.Parse(Settings["FTP_PORT"]).ToString("X4");
+			return File.ReadAllLines("/proc/net/tcp").Select(l_line => l_line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+				.Count(l_fields => l_fields[2].EndsWith(l_port) && l_fields[3] == "01");
+		}
+
 		public static void WriteOut(String p_name, String p_xml)
 		{
 			File.WriteAllText(Home + "out/" + p_name, p_xml);

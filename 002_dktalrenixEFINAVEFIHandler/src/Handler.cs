@@ -197,7 +197,9 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 						// without it the upload could be truncated.
 						writer.Close();
 						Console.WriteLine("ostream.Close()");
-						ostream.Close();
+						// FtpDataStream's own Close reads the transfer's reply and closes the connection
+						// that EnableThreadSafeDataConnections opened for it; Stream.Close does neither.
+						((FtpDataStream)ostream).Close();
 						Console.WriteLine("reader.Close()");
 					}
 				}
@@ -305,7 +307,8 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 						{
 							ostream.Write(bytes, 0, length);
 						}
-						istream.Close();
+						// Closes the data connection's own FTP connection too, as in UploadToEFI.
+						((FtpDataStream)istream).Close();
 						ostream.Close();
 					}
 				}
@@ -541,7 +544,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 						{
 							ostream.Write(bytes, 0, length);
 						}
-						istream.Close();
+						((FtpDataStream)istream).Close();
 						ostream.Close();
 					}
 				}
