@@ -314,7 +314,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				}
 
 				//delete - via EFIhandler objekt
-				conn.DeleteFile("/out/"+ l_localFilename);
+				conn.DeleteFile(out_dir + l_localFilename);
 				//close object
 				conn.Disconnect();
 
