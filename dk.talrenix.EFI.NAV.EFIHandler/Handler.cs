@@ -91,7 +91,6 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			if (g_x509Certificate == null)
 			{
 				X509Store l_store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-				string l_certificatSerialNo = g_certificateSerialNo;
 
 				l_store.Open(OpenFlags.ReadOnly);
 				try
@@ -99,10 +98,8 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 					// Indexing [0] on an empty search result throws, which the catch turns into a
 					// "not found" message. The last argument false means invalid certificates are
 					// found too.
-					X509Certificate2 l_x509 = l_store.Certificates.Find(
-						X509FindType.FindBySerialNumber, l_certificatSerialNo, false)[0];
-
-					g_x509Certificate = l_x509;
+					g_x509Certificate = l_store.Certificates.Find(
+						X509FindType.FindBySerialNumber, g_certificateSerialNo, false)[0];
 				}
 				catch (Exception)
 				{
@@ -133,13 +130,11 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 		/// <returns></returns>
 		public Boolean UploadToEFI(String p_EFIDir, String p_xmlString, String p_FileName)
 		{
-			SecurityProtocolType SSL_TLS_versions
-								= SecurityProtocolType.SystemDefault;
 			OutputWriteLine("==================================");
 			OutputWriteLine("Upload to EFI folder: " + p_EFIDir);
 			OutputWriteLine(DateTime.Now.ToLongTimeString());
 
-			OutputWriteLine("SecurityProtocolType: " + SSL_TLS_versions);
+			OutputWriteLine("SecurityProtocolType: " + SecurityProtocolType.SystemDefault);
 
 			g_retry = 0;
 
@@ -149,11 +144,10 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			{
 				GetCertificate();
 
-				String l_UID = g_certificateUID;
-				String l_EFIUploadDir = GetEFIUploadDirectory(l_UID, p_EFIDir);
+				String l_EFIUploadDir = GetEFIUploadDirectory(g_certificateUID, p_EFIDir);
 
 				OutputWriteLine("g_certificatSerialNo: " + g_certificateSerialNo);
-				OutputWriteLine("UID: " + l_UID);
+				OutputWriteLine("UID: " + g_certificateUID);
 				OutputWriteLine("g_x509Certificate.SubjectName: " + g_x509Certificate.SubjectName.Name);
 				OutputWriteLine("l_EFIUploadDir: " + l_EFIUploadDir);
 				OutputWriteLine("g_EFIHostName: " + g_EFIHostName);
@@ -354,7 +348,6 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 		private String ReadStatus4(String p_localFilename, String p_StatusNo)
 		{
-			String l_localFilename = p_localFilename;
 			List<String> l_result = new List<String> {};
 
 			try
@@ -364,7 +357,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				XNamespace xEfiOutput_10 = "urn:oio:skat:efi:1.0.0";
 
 				//LÆSER XML
-				XElement l_Status = XElement.Load(l_localFilename);
+				XElement l_Status = XElement.Load(p_localFilename);
 					// Only status numbers 0 to 4 are kept in a Status property; any other number
 					// is parsed but not stored.
 					if (p_StatusNo == "0")
@@ -604,7 +597,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				XElement l_Status = XElement.Load(p_Status3, LoadOptions.None);
 				// A missing file, response or filename element causes a NullReferenceException
 				// here, which is logged and rethrown.
-				l_fileName = (String)l_Status.Element("file").Element("response").Element("filename").Value;
+				l_fileName = l_Status.Element("file").Element("response").Element("filename").Value;
 
 				OutputWriteLine("Filename in Status3 = " + l_fileName);
 			}
