@@ -312,9 +312,9 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				//close object
 				conn.Disconnect();
 
-				// ReadStatus4 replaces g_result, so Result always reflects the last status file
+				// ReadStatus replaces g_result, so Result always reflects the last status file
 				// read. When status 3 leads to status 4 below, the status 3 result is overwritten.
-				ReadStatus4(g_localDownloadFolder + l_localFilename, p_StatusNo);
+				ReadStatus(g_localDownloadFolder + l_localFilename, p_StatusNo);
 
 				//Status 4 skal hentes HVIS status 3 returneret. inddrivelse henter status 4, tilbagekald henter status 3
 				if (p_StatusNo == "3")
@@ -323,7 +323,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 					GetStatus4(p_EFIDir, GetFileNameFromStatus3(g_localDownloadFolder + l_localFilename), "4");
 				}
 
-				// Local files are deleted only after both ReadStatus4 and any status 4 fetch
+				// Local files are deleted only after both ReadStatus and any status 4 fetch
 				// succeed; on an exception they stay on disk.
 				if (!g_keepFiles)
 				{
@@ -346,7 +346,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 			return l_StatusFound;
 		}
 
-		private String ReadStatus4(String p_localFilename, String p_StatusNo)
+		private String ReadStatus(String p_localFilename, String p_StatusNo)
 		{
 			List<String> l_result = new List<String> {};
 
@@ -547,7 +547,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 				//close object
 				conn.Disconnect();
 
-				this.ReadStatus4(l_localFilename, p_StatusNo);
+				this.ReadStatus(l_localFilename, p_StatusNo);
 
 				FileInfo fi;
 				if (!g_keepFiles)
