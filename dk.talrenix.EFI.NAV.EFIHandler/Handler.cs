@@ -352,9 +352,9 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 			try
 			{
-				XNamespace xXfmkKonCombinedWSStatus_1 = "http://rep.oio.dk/skat.dk/basis/kontekst/xml/schemas/2006/09/01/";
-				XNamespace xEfiOutPut_10 = "urn:oio:skat:efi:ws:1.0.1";
-				XNamespace xEfiOutput_10 = "urn:oio:skat:efi:1.0.0";
+				XNamespace l_kontekstNamespace = "http://rep.oio.dk/skat.dk/basis/kontekst/xml/schemas/2006/09/01/";
+				XNamespace l_efiWsNamespace = "urn:oio:skat:efi:ws:1.0.1";
+				XNamespace l_efiNamespace = "urn:oio:skat:efi:1.0.0";
 
 				//LÆSER XML
 				XElement l_Status = XElement.Load(p_localFilename);
@@ -392,7 +392,7 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 
 					//FejlTekst
 					IEnumerable<String> result2 =
-					from el in l_Status.Descendants(xXfmkKonCombinedWSStatus_1 + "FejlTekst")
+					from el in l_Status.Descendants(l_kontekstNamespace + "FejlTekst")
 					select el.Value;
 					foreach (String am in result2)
 					{
@@ -430,29 +430,29 @@ namespace dk.talrenix.EFI.NAV.EFIHandler
 					}
 
 					IEnumerable<XElement> result6 =
-					from el in l_Status.Descendants(xEfiOutPut_10+"MFAktionStruktur")
+					from el in l_Status.Descendants(l_efiWsNamespace+"MFAktionStruktur")
 					select el;
 					// Each MFAktionStruktur gives one result line: claim id, action code, status
 					// code and reject text, each preceded by a space.
 					foreach (XElement el in result6)
 					{
 						IEnumerable<String> FordringId =
-						from el1 in el.Descendants(xEfiOutput_10 + "FordringInddrivelseFordringIdentifikator")
+						from el1 in el.Descendants(l_efiNamespace + "FordringInddrivelseFordringIdentifikator")
 						select el1.Value;
 
 						//ModtagFordringAktionKode
 						IEnumerable<String> ModtagFordringAktionKode =
-						from el1 in el.Descendants(xEfiOutput_10 + "ModtagFordringAktionKode")
+						from el1 in el.Descendants(l_efiNamespace + "ModtagFordringAktionKode")
 						select el1.Value;
 
 						//ModtagFordringAktionStatusKode
 						IEnumerable<String> ModtagFordringAktionStatusKode =
-						from el1 in el.Descendants(xEfiOutput_10 + "ModtagFordringAktionStatusKode")
+						from el1 in el.Descendants(l_efiNamespace + "ModtagFordringAktionStatusKode")
 						select el1.Value;
 
 						//ModtagFordringAktionAfvistTekst
 						IEnumerable<String> ModtagFordringAktionAfvistTekst =
-						from el1 in el.Descendants(xEfiOutput_10 + "ModtagFordringAktionAfvistTekst")
+						from el1 in el.Descendants(l_efiNamespace + "ModtagFordringAktionAfvistTekst")
 						select el1.Value;
 
 						String str="";
